@@ -231,6 +231,7 @@ public class AlgoStaplData {
         uint lineCounter = 0;
         char[] crcHexRead = new char[4] { (char)0, (char)0, (char)0, (char)0 };
 
+        InitCrc(0xffff);
         // Rewinds the stream, and disposing the reader also closes the caller's stream.
         userDataStream.Position = 0;
         using (StreamReader sr = new StreamReader(userDataStream)) {

@@ -1,5 +1,3 @@
-using DataIO.Viper.DriverInterface.Driver.TypeConverters;
-using DataIO.Viper.DriverInterface.Driver.UoMConverters;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -9,7 +7,6 @@ using AlgoBase;
 using AlgoPhy;
 using AlgoFoundation;
 using System.Runtime.Serialization.Json;
-using AlgoFoundation.AlgoUtils;
 using System.Linq;
 using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;
