@@ -34,7 +34,7 @@ using (FileStream stream = File.OpenRead(file)) {
 }
 Console.WriteLine("Available actions: " + string.Join(",", driver.GetAvailableActions()));
 driver.SetUserSelectedActions(args[1].Split(','));
-Console.WriteLine("Selected actions: " + string.Join(",", driver.GetUserSelectedActions()));
+Console.WriteLine("Selected actions: " + string.Join(",", driver.GetUserSelectedActions() ?? new string[0]));
 
 byte[] image = File.ReadAllBytes(file);
 driver.MemoryRanges.Add(new MemoryRange { MemoryRegionIndex = 0, ByteLength = image.Length, UserDataStream = new MemoryStream(image) });

@@ -232,9 +232,9 @@ public class AlgoStaplData {
         char[] crcHexRead = new char[4] { (char)0, (char)0, (char)0, (char)0 };
 
         InitCrc(0xffff);
-        // Rewinds the stream, and disposing the reader also closes the caller's stream.
+        // Rewinds the stream, and leaves the caller's stream open.
         userDataStream.Position = 0;
-        using (StreamReader sr = new StreamReader(userDataStream)) {
+        using (StreamReader sr = new StreamReader(userDataStream, leaveOpen: true)) {
             string line;
             while ((line = sr.ReadLine()) != null) {
                 lineCounter++;
@@ -247,22 +247,25 @@ public class AlgoStaplData {
                     }
                 }
 
-                // An ACTION line with no token after the keyword makes items[1] throw
-                // IndexOutOfRangeException.
+                // The action name is the next token after the keyword; an ACTION line with no name
+                // adds no action.
                 if (items[0] == "ACTION") {
                     Logger.Info("Action found: '{0}' ", line);
-                    if (actionFound.Length != 0) {
-                        actionFound += ",";
-                    }
+                    string[] actionItems = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                    if (actionItems.Length > 1) {
+                        if (actionFound.Length != 0) {
+                            actionFound += ",";
+                        }
 
-                    actionFound += items[1];
+                        actionFound += actionItems[1];
+                    }
                 }
 
                 // CRC lines are left out of the checksum; only the first four characters of the
                 // stored value are kept.
                 if (items[0] != "CRC") {
                     AddStringToCrc(line);
-                } else if (items[1].Length >= 4) {
+                } else if (items.Length > 1 && items[1].Length >= 4) {
                     items[1].CopyTo(0, crcHexRead, 0, 4);
                 }
 

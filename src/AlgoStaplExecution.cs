@@ -37,12 +37,15 @@ public class AlgoStaplExecution : IRun {
     }
 
     /// <summary>
-    /// Runs each comma-separated selected action in order and stops at the first failure; a null
-    /// selection string makes the foreach throw.
+    /// Runs each comma-separated selected action in order and stops at the first failure; with no
+    /// action selected it fails.
     /// </summary>
     public void Run() {
 
         var actionStringList = _algoStaplData.CreateStringArrayFromString(_params.AlgoRef.CustomerSelectedActions);
+        if (actionStringList == null) {
+            throw new ViperException(ErrorCodes.GENERICREPEAT, $"DUT{_params.DutId} no STAPL action selected.");
+        }
         foreach (var singleAction in actionStringList) {
             Logger.Info(" Action: {0} ", singleAction);
             CallStaplPlayerWithAction(singleAction, ErrorCodes.GENERICREPEAT, _params.TimeOut);
@@ -93,9 +96,9 @@ public class AlgoStaplExecution : IRun {
         var numberOfLinesInLog = messages.Length;
         Logger.Info("DUT{0}: Log Lines : {1}", _params.DutId, numberOfLinesInLog);
 
-        // Empty player output makes the index -1 and throws IndexOutOfRangeException; success is
-        // accepted only when the last line is exactly "[SUCCESS]".
-        var resultLastLine = messages[numberOfLinesInLog - 1];
+        // Success is accepted only when the last line is exactly "[SUCCESS]"; empty player output
+        // fails.
+        var resultLastLine = numberOfLinesInLog > 0 ? messages[numberOfLinesInLog - 1] : "";
         if (resultLastLine != "[SUCCESS]") {
             // Loop through log lines to detect all possible error messages
             string errorMsg = "";

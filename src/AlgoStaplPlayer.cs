@@ -244,10 +244,10 @@ namespace AlgoStapl
                 Stream strm = MemoryRanges[0].UserDataStream;
                 if (strm != null) {
                     // Rewinds the stream, because it may already have been read by validation or
-                    // an earlier checksum pass. The reader disposes the stream when it finishes.
+                    // an earlier checksum pass. The reader leaves the stream open for later passes.
                     strm.Position = 0;
 
-                    using (StreamReader sr = new StreamReader(strm)) {
+                    using (StreamReader sr = new StreamReader(strm, leaveOpen: true)) {
                         string line;
 
                         while ((line = sr.ReadLine()) != null) {
@@ -262,22 +262,25 @@ namespace AlgoStapl
                             }
                             if (array[0] == "ACTION") {
                                 AlgoPhy.FpgaDesign.Logger.Info("Action found: '{0}' ", line);
-                                if (strAction.Length != 0) {
-                                    strAction += ",";
+                                string[] actionItems = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                                if (actionItems.Length > 1) {
+                                    if (strAction.Length != 0) {
+                                        strAction += ",";
+                                    }
+                                    // Action names join into a comma list; an ACTION line with no
+                                    // name adds none.
+                                    strAction += actionItems[1];
                                 }
-                                // Action names join into a comma list; a lone "ACTION" with no
-                                // name throws IndexOutOfRange.
-                                strAction += array[1];
                             }
 
                             // CRC calc program adds all lines except the last CRC line, which contains the CRC value
                             if (array[0] != "CRC") {
                                 AlgoStaplData.AddStringToCrc(line);
                             } else {
-                                // Takes the first four characters of the CRC token; a shorter
-                                // token leaves the buffer unchanged, which keeps any earlier value
-                                // or the NUL chars.
-                                if (array[1].Length >= 4) {
+                                // Takes the first four characters of the CRC token; a shorter or
+                                // missing token leaves the buffer unchanged, which keeps any
+                                // earlier value or the NUL chars.
+                                if (array.Length > 1 && array[1].Length >= 4) {
                                     array[1].CopyTo(0, crcBin16, 0, 4);
                                 }
                             }

@@ -33,22 +33,21 @@ namespace AlgoStapl
             }
         }
         /// <summary>
-        /// Wire format is "[cmd,args,]"; the length check uses the command name only, not the
-        /// encoded bytes.
+        /// Wire format is "[cmd,args,]"; the encoded command may not exceed the buffer size.
         /// </summary>
         static byte[] FormatCommand(string cmd, string args = null) {  // [cmd_name, DataString, Result_Request]
             string str = args ?? "";
 
             var bytes = Encoding.ASCII.GetBytes($"[{cmd},{str},]");
 
-            if (cmd.Length > _bufferSize) {
+            if (bytes.Length > _bufferSize) {
                 throw new InvalidOperationException("Command is too long");
             }
             return bytes;
         }
         /// <summary>
-        /// Sends RUNSTAPL to the local player service on port 50022 and gathers replies until one
-        /// contains "CMDDONE".
+        /// Sends RUNSTAPL to the local player service on port 50022 and gathers replies until
+        /// "CMDDONE" arrives or the service closes the connection.
         /// </summary>
         public static string RunStaplPlayerCommand(string args) {
 
@@ -66,20 +65,19 @@ namespace AlgoStapl
 
                         int len = strm.Read(buf, 0, _bufferSize);
 
-                        // A zero-length read means the peer closed the connection, so this loop
-                        // retries without end if the service closes without sending CMDDONE.
+                        // A zero-length read means the peer closed the connection without CMDDONE.
                         if (len <= 0) {
-                            Thread.Sleep(100);
-                            continue;
-                        }
-                        string str = Encoding.ASCII.GetString(buf, 0, len);
-
-                        if (str.Contains("CMDDONE")) {
-                            // remove the cmd_done from message
-                            ms.Write(buf, 0, len-7);
                             break;
                         }
                         ms.Write(buf, 0, len);
+                        string str = Encoding.ASCII.GetString(ms.ToArray());
+
+                        // CMDDONE may come split across reads; it and anything after it are removed
+                        // from the message.
+                        if (str.Contains("CMDDONE")) {
+                            ms.SetLength(str.IndexOf("CMDDONE"));
+                            break;
+                        }
                         Thread.Sleep(100);
                     }
                     ms.Seek(0, SeekOrigin.Begin);

@@ -88,6 +88,7 @@ public class DriverTests {
         driver.MemoryRanges.Add(new MemoryRange { UserDataStream = new MemoryStream(Encoding.ASCII.GetBytes(Stapl)) });
 
         Assert.Equal("1A2B", driver.CalculateJobChecksum());
+        Assert.Equal("1A2B", driver.CalculateJobChecksum());
         Assert.Equal("STAPL File CS: ", driver.JobChecksumModeName);
     }
 

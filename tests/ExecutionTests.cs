@@ -1,6 +1,10 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using StaplCard;
 using ViperExceptions;
 using DataIO.Viper.DriverInterface.Driver;
@@ -55,5 +59,42 @@ public class ExecutionTests : IClassFixture<StaplPlayerService> {
         var error = Assert.Throws<ViperException>(() => execution.Run());
         Assert.Equal(ErrorCodes.GENERICREPEAT, error.ErrorCode);
         Assert.Equal("DUT5 invalid STAPL action name.", error.Message);
+    }
+
+    [Fact]
+    public void NoActionSelected_Fails() {
+        IRun execution = PrepareExecution(6);
+
+        var error = Assert.Throws<ViperException>(() => execution.Run());
+        Assert.Equal(ErrorCodes.GENERICREPEAT, error.ErrorCode);
+        Assert.Equal("DUT6 no STAPL action selected.", error.Message);
+    }
+}
+
+/// <summary>
+/// How the player's reply is gathered from a service that answers in two pieces and closes.
+/// </summary>
+public class PlayerReplyTests {
+    [Theory]
+    [InlineData("Exit code = 0\n[SUCCESS]\n", "")]
+    [InlineData("Exit code = 0\n[SUCCESS]\nCMD", "DONE\n")]
+    public void TheReplyEndsAtCmdDoneOrWhenTheServiceCloses(string first, string second) {
+        var listener = new TcpListener(IPAddress.Loopback, 50022);
+        listener.Start();
+        try {
+            Task.Run(() => {
+                using TcpClient client = listener.AcceptTcpClient();
+                client.GetStream().Read(new byte[4096], 0, 4096);
+                client.GetStream().Write(Encoding.ASCII.GetBytes(first));
+                Thread.Sleep(300);
+                client.GetStream().Write(Encoding.ASCII.GetBytes(second));
+            });
+            Task<string> reply = Task.Run(() => LinuxUtils.RunStaplPlayerCommand("-aPROGRAM tmp/IMAGE0.BIN"));
+
+            Assert.True(reply.Wait(TimeSpan.FromSeconds(5)));
+            Assert.Equal("Exit code = 0\n[SUCCESS]\n", reply.Result);
+        } finally {
+            listener.Stop();
+        }
     }
 }
