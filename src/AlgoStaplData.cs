@@ -123,7 +123,7 @@ public class AlgoStaplData {
         return new string(buffer);
     }
 
-    public byte[] ConvertByteToString(string someString) {
+    public byte[] ConvertStringToBytes(string someString) {
         return Encoding.ASCII.GetBytes(someString);
     }
 
@@ -148,12 +148,12 @@ public class AlgoStaplData {
     /// same as LF files because ReadLine drops the line end.
     /// </summary>
     public void AddStringToCrc(string nextLine) {
-        foreach (byte str in ConvertByteToString(nextLine)) {
-            AddCharToCrc(str, _position++);
+        foreach (byte ch in ConvertStringToBytes(nextLine)) {
+            AddCharToCrc(ch, _position++);
         }
 
         const int newline = 0x0A; // '\n'
-        AddCharToCrc((ushort)newline, _position++);
+        AddCharToCrc(newline, _position++);
     }
 
     /// <summary>
