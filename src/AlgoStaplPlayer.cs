@@ -181,8 +181,6 @@ namespace AlgoStapl
         public virtual Queue<DriverOperation> ConstructOperationQueue(ExecutionFlowType type, int[] enabledRegions)
         {
             Queue<DriverOperation> opQueue = new Queue<DriverOperation>();
-            // Holds the selected job process as an integer index; the queue does not depend on it.
-            int processIndex = Convert.ToInt32(JobProcessEnum);
             Console.WriteLine(" ***  ConstructOperationQueue - {0}  *** ", type);
 
             if (type == ExecutionFlowType.Programming)
