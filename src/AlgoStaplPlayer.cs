@@ -235,7 +235,7 @@ namespace AlgoStapl
             AlgoStaplData.InitCrc(0xffff);
             string strAction = "";
             int numLines = 0;
-            char[] crcBin16 = new char[4];
+            char[] crcHexRead = new char[4];
 
             // Only 1 range expected for STAPL, and no subranges.  Use that range stream
             if (MemoryRanges.Count > 0) {
@@ -253,12 +253,12 @@ namespace AlgoStapl
                             // Splits on single spaces, so the keyword must start at column 0; an
                             // indented line's first token is empty and it falls through to the CRC
                             // accumulation.
-                            string[] array = line.Split(' ');
+                            string[] items = line.Split(' ');
 
-                            if (array[0] == "NOTE") {
+                            if (items[0] == "NOTE") {
                                 AlgoPhy.FpgaDesign.Logger.Info("{0} ", line);
                             }
-                            if (array[0] == "ACTION") {
+                            if (items[0] == "ACTION") {
                                 AlgoPhy.FpgaDesign.Logger.Info("Action found: '{0}' ", line);
                                 string[] actionItems = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                                 if (actionItems.Length > 1) {
@@ -272,14 +272,14 @@ namespace AlgoStapl
                             }
 
                             // CRC calc program adds all lines except the last CRC line, which contains the CRC value
-                            if (array[0] != "CRC") {
+                            if (items[0] != "CRC") {
                                 AlgoStaplData.AddStringToCrc(line);
                             } else {
                                 // Takes the first four characters of the CRC token; a shorter or
                                 // missing token leaves the buffer unchanged, which keeps any
                                 // earlier value or the NUL chars.
-                                if (array.Length > 1 && array[1].Length >= 4) {
-                                    array[1].CopyTo(0, crcBin16, 0, 4);
+                                if (items.Length > 1 && items[1].Length >= 4) {
+                                    items[1].CopyTo(0, crcHexRead, 0, 4);
                                 }
                             }
                         }
@@ -287,9 +287,9 @@ namespace AlgoStapl
                 }
                 AlgoPhy.FpgaDesign.Logger.Info("All Action : '{0}' ", strAction);
                 AlgoPhy.FpgaDesign.Logger.Info("CRC calculated: '{0:X4}' ", AlgoStaplData.GetCrc());
-                AlgoPhy.FpgaDesign.Logger.Info("From File; CRC Value: '{0}', Lines:{1}", AlgoStaplData.ConvertCharToString(crcBin16), numLines);
+                AlgoPhy.FpgaDesign.Logger.Info("From File; CRC Value: '{0}', Lines:{1}", AlgoStaplData.ConvertCharToString(crcHexRead), numLines);
             }
-            return AlgoStaplData.ConvertCharToString(crcBin16);
+            return AlgoStaplData.ConvertCharToString(crcHexRead);
         }
         public string JobChecksumModeName { get; }
 
