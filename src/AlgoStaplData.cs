@@ -210,9 +210,9 @@ public class AlgoStaplData {
     /// Returns null rather than an empty array for null or empty input, so callers must check for
     /// null.
     /// </summary>
-    public string[] CreateStringArrayFromString(string partNamesString) {
-        if (!string.IsNullOrEmpty(partNamesString)) {
-            return partNamesString.Split(',');
+    public string[] CreateStringArrayFromString(string listOfStrings) {
+        if (!string.IsNullOrEmpty(listOfStrings)) {
+            return listOfStrings.Split(',');
         }
 
         return null;

@@ -343,17 +343,17 @@ namespace AlgoStapl
 
 
             string dataFilePath = Path.Combine(AlgoStaplPlayer.DataFilePathOnCard, AlgoStaplPlayer.dataFileNameOnCard(_dutID));
-            byte[] tmp = new byte[slice.Length];
-            Array.Copy(slice.Data, tmp, slice.Length); // reset unused bytes to 0 
+            byte[] imageData = new byte[slice.Length];
+            Array.Copy(slice.Data, imageData, slice.Length); // reset unused bytes to 0 
 
             File.Delete(dataFilePath);
-            File.WriteAllBytes(dataFilePath, tmp);
+            File.WriteAllBytes(dataFilePath, imageData);
             Thread.Sleep(1);
             LinuxUtils.callShellProc(LinuxUtils.syncFunc, string.Empty);
 
             // Make verification - It does not correlate with C# file size in linux View 
             var dataDut = File.ReadAllBytes(dataFilePath);
-            if (!dataDut.SequenceEqual(tmp)) {
+            if (!dataDut.SequenceEqual(imageData)) {
                 throw new ViperExceptions.ViperException(ErrorCodes.VerifyERROR, "VerifyERROR on " + dataFilePath);
             }
         }
