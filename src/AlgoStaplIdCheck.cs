@@ -33,9 +33,8 @@ public class AlgoStaplIdCheck : IRun {
     public void Run() {
         Logger.Info(" STAPL Player - ID CHECK ");
         var jtagId = _algoStaplData.ReadJtagId();
-        // 268435455 is 0x0FFFFFFF, which clears the top four bits, so for example 0x1ABCDEF1
-        // becomes 0x0ABCDEF1.
-        jtagId = jtagId & 268435455;
+        // 0x0FFFFFFF clears the top four bits, so for example 0x1ABCDEF1 becomes 0x0ABCDEF1.
+        jtagId = jtagId & 0x0FFFFFFF;
 
         // DeviceJtagId must be configured without its top four bits or it can never match.
         if (jtagId != _params.DeviceJtagId) {
