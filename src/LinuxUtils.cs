@@ -51,7 +51,6 @@ namespace AlgoStapl
         /// </summary>
         public static string RunStaplPlayerCommand(string args) {
 
-            string myReturnString = string.Empty;
             using (MemoryStream ms = new MemoryStream()) {
 
                 TcpClient client = new TcpClient("127.0.0.1", 50022);
@@ -86,10 +85,9 @@ namespace AlgoStapl
                 finally {
                     client.Close();
                 }
-                myReturnString = Encoding.ASCII.GetString(ms.ToArray());
+                return Encoding.ASCII.GetString(ms.ToArray());
 
             }
-            return myReturnString;
         }      
     }
 }
